@@ -1231,6 +1231,8 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 
 		private void Log(string msg, string lvl = "INFO")
 		{
+			if (lvl != "DEBUG" || DEBUG)
+				Print($"{LOG_PREFIX}[{lvl}] {msg}");
 		}
 
 		private bool IsRespiroActive()
