@@ -112,14 +112,14 @@ namespace NinjaTrader.NinjaScript.Strategies
 		{
 			stopSettings[fromEntrySignal] = (mode, value);
 			if (IsWorking(stopOrder) && Position.EntrySignal == fromEntrySignal)
-				Place(stopOrder, stopSettings[fromEntrySignal], -Direction());
+				Place(stopOrder, (mode, value), -Direction());
 		}
 
 		public void SetProfitTarget(string fromEntrySignal, CalculationMode mode, double value)
 		{
 			targetSettings[fromEntrySignal] = (mode, value);
 			if (IsWorking(targetOrder) && Position.EntrySignal == fromEntrySignal)
-				Place(targetOrder, targetSettings[fromEntrySignal], Direction());
+				Place(targetOrder, (mode, value), Direction());
 		}
 
 		public void EnterLong(int quantity, string signalName) => Enter(MarketPosition.Long, quantity, signalName);
