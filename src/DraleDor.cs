@@ -99,7 +99,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 			{
 				Description = "Estratégia com 2 modos:\n1) Ordem imediata (Market) no engolfo;\n2) Respiro Market (ArM) – entra a mercado quando o preço fizer pullback e reteste Close[1].";
 				Name = "DraleDor";
-				Calculate = Calculate.OnBarClose;
+				Calculate = Calculate.OnEachTick;
 				EntriesPerDirection = 1;
 				EntryHandling = EntryHandling.UniqueEntries;
 				IsExitOnSessionCloseStrategy = true;
@@ -193,9 +193,13 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 				Log("State.Terminated: Removendo overlay.", "DEBUG");
 				RemoveOverlay();
 				// The selected preset is written on termination so that LoadTpSlIndex can restore
-				// it on the next Configure.
-				savedTpSlIndex = selectedTpSlIndex;
-				SaveTpSlIndex();
+				// it on the next Configure. Only an instance whose Configure loaded the preset
+				// writes it, so one that never got past the instrument gate keeps the saved choice.
+				if (tpLevels != null)
+				{
+					savedTpSlIndex = selectedTpSlIndex;
+					SaveTpSlIndex();
+				}
 			}
 		}
 		
@@ -393,7 +397,8 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 					if (isBullish)
 					{
 						// isOrderProcessing blocks new setups and pullback entries until
-						// OnExecutionUpdate sees the entry filled.
+						// OnExecutionUpdate sees the entry filled, or OnOrderUpdate sees it
+						// rejected or cancelled.
 						isOrderProcessing = true;
 						// Targets and stops in ticks are set before the entry so the protective
 						// orders go in with the fill under the same signal name.
@@ -494,8 +499,8 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 			{
 				case PullbackState.WaitingLongMarket:
 					// The state machine only moves forward, from Waiting to Triggered to entry,
-					// one step per bar close. Because Close[0] is checked on bar close, the
-					// pullback and the retest cannot both happen on the same bar.
+					// one step per tick. Because Close[0] is checked once a tick, the pullback
+					// and the retest cannot both happen on the same tick.
 					if (Close[0] <= pullbackPrice)
 					{
 						pullbackState = PullbackState.LongMarketTriggered;
@@ -884,7 +889,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 
         private void SlUpButton_Click(object sender, RoutedEventArgs e)
         {
-            // Manually moving the stop turns auto break-even off, so the next bar does not
+            // Manually moving the stop turns auto break-even off, so the next tick does not
             // overwrite the chosen stop.
             isAutoBreakEvenActive = false;
             UpdateUI();
@@ -1021,7 +1026,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
                     {
                         TimeSpan elapsed = DateTime.Now - respiroStartTime.Value;
 						// The countdown is blank once the time has passed, even before OnBarUpdate
-						// disarms on the next bar.
+						// disarms on the next tick.
 						if (elapsed.TotalSeconds < TempoMaxRespiro) 
 						{
 							double secLeft = TempoMaxRespiro - elapsed.TotalSeconds;
@@ -1195,7 +1200,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
                     currentSLPrice = Position.AveragePrice - SL * tickSize;
                     currentTPPrice = Position.AveragePrice + TP * tickSize;
                     Log($"Atualizado LONG: SL={currentSLPrice:F2} TP={currentTPPrice:F2}", "EXEC");
-                    // The flag is cleared only on a full fill, so partial fills keep detection
+                    // The flag is cleared on a full fill, so partial fills keep detection
                     // blocked.
                     if(execution.Order.OrderState == OrderState.Filled)
                     {
@@ -1227,6 +1232,9 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
             {
                 Log($"{order.Name} => Estado: {orderState}, Limit={limitPrice}, Stop={stopPrice}", "ORDER");
             }
+            if ((orderState == OrderState.Rejected || orderState == OrderState.Cancelled) &&
+                (order.Name == "LongEntry" || order.Name == "LongRespiro_M" || order.Name == "ShortEntry" || order.Name == "ShortRespiro_M"))
+                isOrderProcessing = false;
         }
 
 		private void Log(string msg, string lvl = "INFO")

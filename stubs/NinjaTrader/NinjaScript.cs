@@ -7,7 +7,7 @@ using System.IO;
 namespace NinjaTrader.NinjaScript
 {
 	public enum State { SetDefaults, Configure, DataLoaded, Realtime, Terminated }
-	public enum Calculate { OnBarClose }
+	public enum Calculate { OnBarClose, OnEachTick }
 	public enum EntryHandling { UniqueEntries }
 	public enum MaximumBarsLookBack { Infinite }
 	public enum OrderFillResolution { High }
