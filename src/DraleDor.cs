@@ -110,7 +110,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 				BarsRequiredToTrade = 20;
 
 				Lote = 1;
-				EnableBuySellButtons = false; // NOVO: Checkbox para ativar/desativar botões manuais
+				EnableBuySellButtons = false; // Checkbox para ativar/desativar botões manuais
 
 				DefaultQuantity = Lote;
 				TpButton1 = 30; SlButton1 = 30;
@@ -482,7 +482,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 		}
 
 		// ------------------------------------------
-		// ExecutePullback: Agora com entrada a mercado no reteste
+		// ExecutePullback: entrada a mercado no reteste
 		// ------------------------------------------
 		private void ExecutePullback()
 		{
@@ -601,7 +601,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
                     Brushes.DarkRed, FlattenButtonSide_Click, 37, 136,FontWeights.Heavy);
                 overlayCanvas.Children.Add(flattenButtonSide);
 
-                // Arm Market (antigo "Arma Direto")
+                // Arm Market ("Arma Direto")
                 armButton = CreateButton(
                     "Arma Direto",
                     ButtonX, ButtonY,
