@@ -343,21 +343,21 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
 				// as a percentage of the entry-to-target distance. For example, entry 100, target
 				// 110 and close 108 gives 80%, which fires at the default trigger.
 				double unrealizedProfit = Position.GetUnrealizedProfitLoss(PerformanceUnit.Points, Close[0]);
-				double tpDistanceTicks, advanceTicksPercent = 0;
+				double tpDistance, advancePercent = 0;
 				if (Position.MarketPosition == MarketPosition.Long)
 				{
-					tpDistanceTicks = currentTPPrice - Position.AveragePrice;
-					advanceTicksPercent = (Close[0] - Position.AveragePrice) / tpDistanceTicks * 100;
+					tpDistance = currentTPPrice - Position.AveragePrice;
+					advancePercent = (Close[0] - Position.AveragePrice) / tpDistance * 100;
 				}
 				else if (Position.MarketPosition == MarketPosition.Short)
 				{
-					tpDistanceTicks = Position.AveragePrice - currentTPPrice;
-					advanceTicksPercent = (Position.AveragePrice - Close[0]) / tpDistanceTicks * 100;
+					tpDistance = Position.AveragePrice - currentTPPrice;
+					advancePercent = (Position.AveragePrice - Close[0]) / tpDistance * 100;
 				}
-				if (unrealizedProfit > 0 && advanceTicksPercent >= AutoBreakEvenTriggerPercent)
+				if (unrealizedProfit > 0 && advancePercent >= AutoBreakEvenTriggerPercent)
 				{
 					ApplyBreakEven();
-					Log($"Auto Break Even acionado em {advanceTicksPercent:F1}% do TP", "AUTOBE");
+					Log($"Auto Break Even acionado em {advancePercent:F1}% do TP", "AUTOBE");
 				}
 			}
 
@@ -965,10 +965,10 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
             SafeUI(() =>
             {
                 // A zero bar size shows 0% instead of dividing by zero.
-                double ptswick = lastBarSize > 0 ? (lastWickSize / lastBarSize * 100.0) : 0;
+                double wickPercent = lastBarSize > 0 ? (lastWickSize / lastBarSize * 100.0) : 0;
                 if (barInfoText != null)
                 {
-                    barInfoText.Text = $"Bar: {lastBarSize:F2} Pav: {lastWickSize:F2} ({ptswick:F1}%)";
+                    barInfoText.Text = $"Bar: {lastBarSize:F2} Pav: {lastWickSize:F2} ({wickPercent:F1}%)";
                 }
                 else
                 {
@@ -1063,11 +1063,11 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
                     }
                 }
                 // Atualiza cores dos botões AutoBE
-                Brush bShutButton = isAutoBreakEvenActive ? Brushes.Cyan : Brushes.SlateGray;
+                Brush autoBreakEvenBrush = isAutoBreakEvenActive ? Brushes.Cyan : Brushes.SlateGray;
                 if (autoBreakEvenButtonTop != null)
-                    autoBreakEvenButtonTop.Background = bShutButton;
+                    autoBreakEvenButtonTop.Background = autoBreakEvenBrush;
                 if (autoBreakEvenButtonBottom != null)
-                    autoBreakEvenButtonBottom.Background = bShutButton;
+                    autoBreakEvenButtonBottom.Background = autoBreakEvenBrush;
             });
 
             lastUIUpdate = DateTime.Now;
