@@ -217,7 +217,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
                 {
                     CreateOverlay();
                     overlayCreated = true;
-                }, System.Windows.Threading.DispatcherPriority.Background);
+                }, DispatcherPriority.Background);
             }
         }
 
@@ -752,7 +752,7 @@ namespace NinjaTrader.NinjaScript.Strategies.IxnoTix_Tools
         }
 
         private Button CreateButton(string content, double x, double y, Brush background,
-            RoutedEventHandler clickHandler, double width = 100, double height = 30, 
+            RoutedEventHandler clickHandler, double width = BUTTON_WIDTH, double height = BUTTON_HEIGHT, 
             FontWeight? fontWeight = null)
         {
             // The minimum and maximum sizes pin each button to the exact given size so the
